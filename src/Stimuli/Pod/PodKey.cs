@@ -1,0 +1,41 @@
+namespace Stimuli.Pod
+{
+    // The pod's values, in the order of their two-letter keys in PodManager.TranslateKey.
+    public enum PodKey
+    {
+        FirmwareVersion,
+        RightMute,
+        LeftMute,
+        RightPulsing,
+        LeftPulsing,
+        RightSource,
+        LeftSource,
+        RightAttenuation,
+        LeftAttenuation,
+        RightFilterType,
+        LeftFilterType,
+        RightPreampGain,
+        LeftPreampGain,
+        RightFilterFreq,
+        LeftFilterFreq,
+        SineFreq,
+        MicSelect,
+        MemoryStoreIndex,
+        MemoryStoreValue,
+        MemoryAutoIndex,
+        SetSync,
+        PulsePresentTime,
+        PulseMuteTime,
+        LowerAttenuationLimit,
+        UpperAttenuationLimit,
+        SineFreqCal,
+        RightFreqCal,
+        LeftFreqCal,
+        RightVUMeter,
+        LeftVUMeter,
+        DialCount,
+        KeysRead,
+        DialReset,
+        MAX
+    }
+}
