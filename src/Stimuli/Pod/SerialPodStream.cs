@@ -161,6 +161,11 @@ namespace Stimuli.Pod
                     return false;
                 }
 
+                if (response == Responses.UnknownCommand)
+                {
+                    response = await SendMessageGetSimpleResponse(Messages.Initialize, 4000);
+                }
+
                 if (response == Responses.InitializeIdle)
                 {
                     Log("Initialize sending Wake Message");
@@ -188,11 +193,6 @@ namespace Stimuli.Pod
                         return false;
                     }
 
-                    response = await SendMessageGetSimpleResponse(Messages.Initialize, 4000);
-                }
-
-                if (response == Responses.UnknownCommand)
-                {
                     response = await SendMessageGetSimpleResponse(Messages.Initialize, 4000);
                 }
 
