@@ -106,8 +106,7 @@ public class StandInPod : IDisposable
     {
         closed = true;
         port.Close();
-        if (!socat.WaitForExit(1000))
-            socat.Kill();
+        socat.Kill();
         File.Delete(path);
         File.Delete(path + ".pod");
     }
