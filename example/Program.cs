@@ -41,7 +41,8 @@ static class Program
         return 0;
     }
 
-    // Like Unity's scene loading: the component gets its [SerializeField] fields, Start once, then Update every frame.
+    // Like Unity's scene loading: the component gets its [SerializeField] fields, Start once, then Update every frame,
+    // and OnDestroy when the scene ends.
     static void RunVisualizerScene()
     {
         var visualizer = new PodStateVisualizer();
@@ -92,6 +93,7 @@ static class Program
                 Console.WriteLine("Output B: " + outputB.text.Substring(outputBBefore.Length));
             Thread.Sleep(16);
         }
+        Call(visualizer, "OnDestroy");
     }
 
     static void Call(MonoBehaviour component, string message)

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Stimuli.Pod;
@@ -120,6 +122,9 @@ public class PodManagerTests : IDisposable
     public async Task DumpInfoLogsTheInfoAndUnpromptedLinesReachMessageReceived()
     {
         await Connect();
+        pod.ReplyDelay = 2500;
+        await PodManager.UpdatePodValue(PodKey.SineFreq, 600); // times out; its reply comes during DumpInfo
+        pod.ReplyDelay = 0;
         await PodManager.DumpInfo();
         Assert.Contains($"Info: \nStand-in pod\nFirmware version 12\nPort {port}", Logged);
         pod.Send("KR=5");
@@ -181,6 +186,18 @@ public class PodStateVisualizerTests
             WorkingDirectory = AppContext.BaseDirectory
         };
         return Process.Start(start);
+    }
+
+    [Fact]
+    public void OnDestroyClosesTheTerminalsPorts()
+    {
+        using var pod = new StandInPod("/tmp/pod-test-destroy", false);
+        var visualizer = new PodStateVisualizer();
+        var portA = new SerialPort("/tmp/pod-test-destroy", 19200);
+        portA.Open();
+        typeof(PodStateVisualizer).GetField("portA", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(visualizer, portA);
+        typeof(PodStateVisualizer).GetMethod("OnDestroy", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(visualizer, null);
+        Assert.False(portA.IsOpen);
     }
 
     [Fact]

@@ -31,6 +31,7 @@ public class StandInPod : IDisposable
     readonly Process socat;
     readonly SerialPort port;
     bool idle, closed;
+    public int ReplyDelay; // ms before each reply, as a pod that is slow to answer
 
     public StandInPod(string path, bool idle)
     {
@@ -65,7 +66,11 @@ public class StandInPod : IDisposable
         try
         {
             while (true)
-                Send(Answer(port.ReadLine().TrimStart('\n')));
+            {
+                string[] reply = Answer(port.ReadLine().TrimStart('\n'));
+                Thread.Sleep(ReplyDelay);
+                Send(reply);
+            }
         }
         catch (Exception) when (closed)
         {

@@ -97,6 +97,12 @@ namespace Stimuli.Pod
             }
         }
 
+        void OnDestroy()
+        {
+            portA?.Close();
+            portB?.Close();
+        }
+
         private void SendCOMMessageA(string message)
         {
             var msg = Encoding.UTF8.GetBytes(message + "\r\n");

@@ -80,6 +80,7 @@ namespace Stimuli.Pod
         private readonly ConcurrentQueue<SerialMessage> responseQueue = new ConcurrentQueue<SerialMessage>();
         private readonly ConcurrentQueue<string> messagesAwaitingReplies = new ConcurrentQueue<string>();
         private readonly CancellationTokenSource pingerCancellationTokenSource = new CancellationTokenSource();
+        private readonly SemaphoreSlim replyLock = new SemaphoreSlim(1, 1); // one message awaits its reply at a time
         private readonly string serialPort;
         private readonly Action<SerialMessage> messageReceived;
         private bool disposedValue;
@@ -353,73 +354,109 @@ namespace Stimuli.Pod
 
         public async Task<string> SendMessageGetSimpleResponse(string message, int timeoutMS = READ_TIMEOUT_MS)
         {
-            await WriteLineAsync(message);
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-            while (true)
+            await replyLock.WaitAsync();
+            try
             {
-                if (responseQueue.TryDequeue(out SerialMessage response))
+                await WriteLineAsync(message);
+                Stopwatch sw = new Stopwatch();
+                sw.Start();
+                while (true)
                 {
-                    if (response.GetMessagePrompt() != message)
+                    if (responseQueue.TryDequeue(out SerialMessage response))
                     {
-                        LogError($"Prompt Mismatch. Expected \"{message}\" Received \"{response.GetMessagePrompt()}\"");
+                        if (response.GetMessagePrompt() != message)
+                        {
+                            // The late reply to a message that timed out before this one: dropped
+                            LogError($"Prompt Mismatch. Expected \"{message}\" Received \"{response.GetMessagePrompt()}\"");
+                        }
+                        else
+                        {
+                            return response.GetMessage();
+                        }
                     }
-                    return response.GetMessage();
+                    if (sw.ElapsedMilliseconds > timeoutMS)
+                    {
+                        LogWarning($"Sent Pod message \"{message}\". Did not receive response before timeout of {timeoutMS} ms.");
+                        return null;
+                    }
+                    await Task.Delay(READ_DELAY);
                 }
-                if (sw.ElapsedMilliseconds > timeoutMS)
-                {
-                    LogWarning($"Sent Pod message \"{message}\". Did not receive response before timeout of {timeoutMS} ms.");
-                    return null;
-                }
-                await Task.Delay(READ_DELAY);
+            }
+            finally
+            {
+                replyLock.Release();
             }
         }
 
         public async Task<string[]> SendMessageGetMultiResponse(string message, int timeoutMS = READ_TIMEOUT_MS)
         {
-            await WriteLineAsync(message);
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-            while (true)
+            await replyLock.WaitAsync();
+            try
             {
-                if (responseQueue.TryDequeue(out SerialMessage response))
+                await WriteLineAsync(message);
+                Stopwatch sw = new Stopwatch();
+                sw.Start();
+                while (true)
                 {
-                    if (response.GetMessagePrompt() != message)
+                    if (responseQueue.TryDequeue(out SerialMessage response))
                     {
-                        LogError($"Prompt Mismatch. Expected \"{message}\" Received \"{response.GetMessagePrompt()}\"");
+                        if (response.GetMessagePrompt() != message)
+                        {
+                            // The late reply to a message that timed out before this one: dropped
+                            LogError($"Prompt Mismatch. Expected \"{message}\" Received \"{response.GetMessagePrompt()}\"");
+                        }
+                        else
+                        {
+                            return response.GetMessages();
+                        }
                     }
-                    return response.GetMessages();
+                    if (sw.ElapsedMilliseconds > timeoutMS)
+                    {
+                        LogWarning($"Sent Pod message \"{message}\". Did not receive response before timeout of {timeoutMS} ms.");
+                        return null;
+                    }
+                    await Task.Delay(READ_DELAY);
                 }
-                if (sw.ElapsedMilliseconds > timeoutMS)
-                {
-                    LogWarning($"Sent Pod message \"{message}\". Did not receive response before timeout of {timeoutMS} ms.");
-                    return null;
-                }
-                await Task.Delay(READ_DELAY);
+            }
+            finally
+            {
+                replyLock.Release();
             }
         }
 
         public async Task<SerialMessage> SendMessageGetResponse(string message, int timeoutMS = READ_TIMEOUT_MS)
         {
-            await WriteLineAsync(message);
-            Stopwatch sw = new Stopwatch();
-            sw.Start();
-            while (true)
+            await replyLock.WaitAsync();
+            try
             {
-                if (responseQueue.TryDequeue(out SerialMessage response))
+                await WriteLineAsync(message);
+                Stopwatch sw = new Stopwatch();
+                sw.Start();
+                while (true)
                 {
-                    if (response.GetMessagePrompt() != message)
+                    if (responseQueue.TryDequeue(out SerialMessage response))
                     {
-                        LogError($"Prompt Mismatch. Expected \"{message}\" Received \"{response.GetMessagePrompt()}\"");
+                        if (response.GetMessagePrompt() != message)
+                        {
+                            // The late reply to a message that timed out before this one: dropped
+                            LogError($"Prompt Mismatch. Expected \"{message}\" Received \"{response.GetMessagePrompt()}\"");
+                        }
+                        else
+                        {
+                            return response;
+                        }
                     }
-                    return response;
+                    if (sw.ElapsedMilliseconds > timeoutMS)
+                    {
+                        LogWarning($"Sent Pod message \"{message}\".  Did not receive response before timeout of {timeoutMS} ms.");
+                        return null;
+                    }
+                    await Task.Delay(READ_DELAY);
                 }
-                if (sw.ElapsedMilliseconds > timeoutMS)
-                {
-                    LogWarning($"Sent Pod message \"{message}\".  Did not receive response before timeout of {timeoutMS} ms.");
-                    return null;
-                }
-                await Task.Delay(READ_DELAY);
+            }
+            finally
+            {
+                replyLock.Release();
             }
         }
 
