@@ -50,7 +50,7 @@ namespace Stimuli.Pod
                 // If not, cleanup our pod stream.
                 if (podStream != null)
                 {
-                    podStream?.Dispose();
+                    podStream.Dispose();
                     podStream = null;
                 }
             }

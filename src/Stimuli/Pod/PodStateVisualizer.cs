@@ -81,7 +81,7 @@ namespace Stimuli.Pod
                 {
                     var data = new byte[portA.BytesToRead];
                     portA.Read(data, 0, data.Length);
-                    var str = System.Text.Encoding.UTF8.GetString(data);
+                    var str = Encoding.UTF8.GetString(data);
                     outputWindowA.text += str.Replace('\r', '\n');
                 }
             }
@@ -91,7 +91,7 @@ namespace Stimuli.Pod
                 {
                     var data = new byte[portB.BytesToRead];
                     portB.Read(data, 0, data.Length);
-                    var str = System.Text.Encoding.UTF8.GetString(data);
+                    var str = Encoding.UTF8.GetString(data);
                     outputWindowB.text += str.Replace('\r', '\n');
                 }
             }
